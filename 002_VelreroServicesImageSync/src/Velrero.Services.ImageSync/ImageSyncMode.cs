@@ -1,0 +1,7 @@
+namespace Velrero.Services.ImageSync;
+
+internal enum ImageSyncMode
+{
+    Watch,
+    ScanOnce
+}

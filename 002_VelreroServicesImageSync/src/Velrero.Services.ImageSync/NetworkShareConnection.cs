@@ -1,0 +1,48 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Velrero.Services.ImageSync;
+
+internal sealed partial class NetworkShareConnection : IDisposable
+{
+    public static NetworkShareConnection? ConnectIfNeeded(string sourceRoot, string userName, string password)
+    {
+        if (!sourceRoot.StartsWith(@"\\"))
+            return null;
+
+        var resource = new NetResource
+        {
+            Scope = 2,
+            ResourceType = 1,
+            DisplayType = 3,
+            Usage = 1,
+            LocalName = null,
+            RemoteName = sourceRoot,
+            Comment = null,
+            Provider = null
+        };
+
+        var rc = WNetAddConnection2(ref resource, password, userName, 0);
+        if (rc != 0 && rc != 1219)
+            throw new InvalidOperationException($"Could not connect to source share {sourceRoot}. WNet error {rc}.");
+
+        return new NetworkShareConnection();
+    }
+
+    public void Dispose()
+    {
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct NetResource
+    {
+        public int Scope;
+        public int ResourceType;
+        public int DisplayType;
+        public int Usage;
+        public string? LocalName;
+        public string RemoteName;
+        public string? Comment;
+        public string? Provider;
+    }
+}

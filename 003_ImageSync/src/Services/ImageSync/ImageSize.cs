@@ -1,0 +1,6 @@
+namespace Velrero.Services.ImageSync;
+
+internal readonly record struct ImageSize(int Width, int Height)
+{
+    public string Label => $"{Width}x{Height}";
+}

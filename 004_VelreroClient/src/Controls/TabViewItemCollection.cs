@@ -1,0 +1,8 @@
+using System.Collections.ObjectModel;
+
+namespace Velrero.Client.Controls
+{
+    public sealed class TabViewItemCollection : ObservableCollection<TabViewItem>
+    {
+    }
+}

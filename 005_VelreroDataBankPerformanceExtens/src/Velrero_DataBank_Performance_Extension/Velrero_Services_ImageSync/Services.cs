@@ -1,0 +1,8 @@
+namespace Velrero.Services.ImageSync
+{
+    internal enum ImageSyncMode
+    {
+        Watch,
+        ScanOnce
+    }
+}
