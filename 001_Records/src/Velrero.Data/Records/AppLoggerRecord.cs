@@ -85,7 +85,7 @@ LIMIT @limit;");
 				}
 			}
 
-			return DB.QueryListAsync<AppLoggerRecord>(sql.ToString(), parameters, ct: ct);
+			return DB.QueryListAsync<AppLoggerRecord>(sql.ToString(), parameters, cancellationToken: ct);
 		}
 
 		public static Task<DB.SingleResult<AppLoggerRecord>> Get(string errorId, CancellationToken ct = default)
@@ -126,7 +126,7 @@ LIMIT 1;";
 			return DB.QuerySingleAsync<AppLoggerRecord>(
 				sql,
 				new { ErrorId = errorId.Trim() },
-				ct: ct);
+				cancellationToken: ct);
 		}
 
 		public static async Task<DB.SingleResult<bool>> Create(AppLoggerRecord item)

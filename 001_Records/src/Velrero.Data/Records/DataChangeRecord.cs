@@ -77,7 +77,7 @@ LIMIT @limit;");
 				}
 			}
 
-			return DB.QueryListAsync<DataChangeRecord>(sql.ToString(), parameters, ct: ct);
+			return DB.QueryListAsync<DataChangeRecord>(sql.ToString(), parameters, cancellationToken: ct);
 		}
 
         public static Task<DB.SingleResult<DataChangeRecord>> Get(string id, CancellationToken ct = default)
@@ -112,7 +112,7 @@ LIMIT 1;";
             return DB.QuerySingleAsync<DataChangeRecord>(
                 sql,
                 new { Id = id },
-                ct: ct);
+                cancellationToken: ct);
         }
     }
 }
