@@ -1,12 +1,11 @@
 using System;
 using System.Dynamic;
 using System.Linq.Expressions;
-using System.Linq.Dynamic.Core;
-using Velrero.DBWrapper;
+using Velrero.Data.Database;
 
-namespace Velrero.Client.Models;
+namespace Velrero.Data.Records;
 
-public sealed class ProductModel
+public sealed class ProductRecord
 {
     public string ArticleName { get; set; }
     public string Artnr { get; set; } = string.Empty;
@@ -74,16 +73,16 @@ public sealed class ProductModel
     // QUERY OPERATIONS
     // -------------------------------
     
-    public static Task<DB.SingleResult<ProductModel>> Get(string artnr)
+    public static Task<DB.SingleResult<ProductRecord>> GetDimensionsInformation(string artnr)
     {
-        return DB.QuerySingleAsync<ProductModel>(
+        return DB.QuerySingleAsync<ProductRecord>(
             "SELECT * FROM velrero.products WHERE artnr = @artnr LIMIT 1;",
             new { artnr });
     }
 
-    public static Task<DB.Result<ProductModel>> GetAll()
+    public static Task<DB.Result<ProductRecord>> GetAll()
     {
-        return DB.QueryListAsync<ProductModel>(
+        return DB.QueryListAsync<ProductRecord>(
             "SELECT * FROM velrero.products;"
         );
     }
