@@ -13,16 +13,14 @@ internal static class ImageResizer
         DateTime sourceLastWriteUtc,
         IReadOnlyList<ImageSize> sizes)
     {
-        var small = sizes[0];
-        var large = sizes[1];
+        var result = default(ResizeResult);
+        foreach (var size in sizes)
+        {
+            var resized = EnsureResized(sourcePath, BuildCachePath(destinationRoot, relativePath, size.FolderName), sourceLastWriteUtc, size);
+            result = new ResizeResult(resized.Width, resized.Height);
+        }
 
-        string smallPath = BuildCachePath(destinationRoot, relativePath, small.Label);
-        string largePath = BuildCachePath(destinationRoot, relativePath, large.Label);
-
-        var smallSize = EnsureResized(sourcePath, smallPath, sourceLastWriteUtc, small);
-        var largeSize = EnsureResized(sourcePath, largePath, sourceLastWriteUtc, large);
-
-        return new ResizeResult(largeSize.Width, largeSize.Height);
+        return result;
     }
 
     private static (int Width, int Height) EnsureResized(
@@ -41,9 +39,11 @@ internal static class ImageResizer
         }
 
         using var target = new Bitmap(size.Width, size.Height, PixelFormat.Format32bppArgb);
+        ImageFormat format;
         using (var source = new Bitmap(sourcePath))
         using (var g = Graphics.FromImage(target))
         {
+            format = source.RawFormat;
             g.CompositingQuality = CompositingQuality.HighQuality;
             g.SmoothingMode = SmoothingMode.HighQuality;
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
@@ -52,7 +52,7 @@ internal static class ImageResizer
             g.DrawImage(source, 0, 0, size.Width, size.Height);
         }
 
-        target.Save(destinationPath, ImageFormat.Png);
+        target.Save(destinationPath, format);
         File.SetLastWriteTimeUtc(destinationPath, sourceLastWriteUtc);
         return (size.Width, size.Height);
     }
@@ -68,16 +68,10 @@ internal static class ImageResizer
         if (string.IsNullOrWhiteSpace(relativePath))
             throw new InvalidOperationException("Relative path was empty during resize.");
 
-        string directory = Path.GetDirectoryName(relativePath) ?? string.Empty;
-        string fileName = Path.GetFileNameWithoutExtension(relativePath);
-
-        string fileNameWithSuffix = $"{fileName}_{sizeLabel}.png";
-
         return Path.Combine(
             destinationRoot,
-            directory,
             sizeLabel,
-            fileNameWithSuffix);
+            relativePath.Replace('/', Path.DirectorySeparatorChar));
     }
 }
 

@@ -2,5 +2,5 @@ namespace Velrero.Services.ImageSync;
 
 internal readonly record struct ImageSize(int Width, int Height)
 {
-    public string Label => $"{Width}x{Height}";
+    public string FolderName => $"{Width}x{Height}";
 }

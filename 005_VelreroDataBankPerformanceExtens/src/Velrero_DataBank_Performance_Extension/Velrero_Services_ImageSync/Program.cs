@@ -1,4 +1,4 @@
-using Velrero.DBWrapper;
+using Velrero.Data.Database;
 
 namespace Velrero.Services.ImageSync
 {
