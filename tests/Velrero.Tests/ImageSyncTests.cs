@@ -85,9 +85,9 @@ public class ImageSyncTests : IDisposable
 
 		await WaitFor(output, "Watcher is active.");
 		Assert.True(File.Exists(Output("64x64", "initial.png")));
-		CreateImage("B7/dropped.gif", 25, 25, ImageFormat.Gif);
-		await WaitFor(output, "[SYNC] B7/dropped.gif");
-		Assert.True(File.Exists(Output("256x256", "B7/dropped.gif")));
+		CreateImage("dropped.gif", 25, 25, ImageFormat.Gif);
+		await WaitFor(output, "[SYNC] dropped.gif");
+		Assert.True(File.Exists(Output("256x256", "dropped.gif")));
 
 		Assert.Equal(0, kill(process.Id, 2));
 		Assert.True(process.WaitForExit(20000), output.ToString());
@@ -167,11 +167,14 @@ public class ImageSyncTests : IDisposable
 
 	private static string CopyService()
 	{
+		// The service's own build output (same configuration as the tests), copied so that each run has its config.dat.bin.
+		var testOutput = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+		var root = testOutput.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
+		var output = Path.Combine(root, "005_VelreroDataBankPerformanceExtens", "src", "Velrero.Services.ImageSync", "bin", testOutput.Parent.Name, testOutput.Name);
 		var directory = Directory.CreateTempSubdirectory("velrero-imagesync-app-").FullName;
-		foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories)
-			.Where(f => f.EndsWith(".dll") || f.Contains("Velrero.Services.ImageSync")))
+		foreach (var file in Directory.GetFiles(output, "*", SearchOption.AllDirectories))
 		{
-			var target = Path.Combine(directory, Path.GetRelativePath(AppContext.BaseDirectory, file));
+			var target = Path.Combine(directory, Path.GetRelativePath(output, file));
 			Directory.CreateDirectory(Path.GetDirectoryName(target)!);
 			File.Copy(file, target);
 		}
