@@ -6,4 +6,6 @@ internal sealed class BreadcrumbItemInfo(string title, NavigationViewItem naviga
 {
     public string Title { get; } = title;
     public NavigationViewItem NavigationItem { get; } = navigationItem;
+
+    public override string ToString() => Title;
 }

@@ -24,6 +24,7 @@ namespace Velrero.Client.Controls
     /// </summary>
     public enum AnimatedBackgroundBlendMode
     {
+        Off,
         SourceOver,
         Lighter,
         Multiply,
