@@ -12,7 +12,7 @@ using Windows.Foundation;
 
 namespace Velrero.Client.Controls
 {
-    [ContentProperty(Name = "Items")]
+    [ContentProperty(Name = nameof(Body))]
     public sealed class TabView : UserControl
     {
         public static readonly DependencyProperty SelectedItemProperty = DependencyProperty.Register(
@@ -39,6 +39,19 @@ namespace Velrero.Client.Controls
             typeof(TabView),
             new PropertyMetadata(null, (d, e) => OnItemTypeChanged(d, e)));
 
+        public static readonly DependencyProperty HeaderTemplateProperty = DependencyProperty.Register(
+            nameof(HeaderTemplate),
+            typeof(DataTemplate),
+            typeof(TabView),
+            new PropertyMetadata(null, (d, e) => ((TabView)d)._headerTemplateHost.Child = ((DataTemplate)e.NewValue)?.LoadContent() as UIElement));
+
+        public static readonly DependencyProperty BodyProperty = DependencyProperty.Register(
+            nameof(Body),
+            typeof(object),
+            typeof(TabView),
+            new PropertyMetadata(null, (d, e) => ((TabView)d).UpdateSelectedContent()));
+
+        private readonly Border _headerTemplateHost = new() { VerticalAlignment = VerticalAlignment.Center };
         private readonly SelectorBar _selectorBar;
         private readonly ContentPresenter _selectedContentPresenter;
         private readonly ContentPresenter _headerCommandBarPresenter;
@@ -73,6 +86,7 @@ namespace Velrero.Client.Controls
                 BorderBrush = Application.Current.Resources["CardStrokeColorDefaultBrush"] as Brush
             };
 
+            headerHost.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             headerHost.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             headerHost.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
@@ -88,8 +102,9 @@ namespace Velrero.Client.Controls
                 VerticalAlignment = VerticalAlignment.Center
             };
 
-            Grid.SetColumn(_selectorBar, 0);
-            Grid.SetColumn(_headerCommandBarPresenter, 1);
+            Grid.SetColumn(_selectorBar, 1);
+            Grid.SetColumn(_headerCommandBarPresenter, 2);
+            headerHost.Children.Add(_headerTemplateHost);
             headerHost.Children.Add(_selectorBar);
             headerHost.Children.Add(_headerCommandBarPresenter);
 
@@ -129,6 +144,24 @@ namespace Velrero.Client.Controls
         {
             get { return (CommandBar)GetValue(HeaderCommandBarProperty); }
             set { SetValue(HeaderCommandBarProperty, value); }
+        }
+
+        /// <summary>
+        /// Shown in the header before the tabs.
+        /// </summary>
+        public DataTemplate HeaderTemplate
+        {
+            get { return (DataTemplate)GetValue(HeaderTemplateProperty); }
+            set { SetValue(HeaderTemplateProperty, value); }
+        }
+
+        /// <summary>
+        /// The content shown while no tab is selected (a TabView without tabs shows only this).
+        /// </summary>
+        public object Body
+        {
+            get { return GetValue(BodyProperty); }
+            set { SetValue(BodyProperty, value); }
         }
 
         public Type ItemType
@@ -339,7 +372,7 @@ namespace Velrero.Client.Controls
 
         private void UpdateSelectedContent()
         {
-            _selectedContentPresenter.Content = SelectedItem?.View;
+            _selectedContentPresenter.Content = (object)SelectedItem?.View ?? Body;
         }
 
         private void UpdateHeaderCommandBar()

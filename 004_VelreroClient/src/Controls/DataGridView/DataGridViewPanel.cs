@@ -28,6 +28,10 @@ namespace Velrero.Client.Controls.DataGridView
             DependencyProperty.Register("HeaderLeftContent", typeof(object), typeof(DataGridViewPanel), 
                 new PropertyMetadata(null, new PropertyChangedCallback(OnHeaderLeftContentChanged)));
 
+        public static readonly DependencyProperty ExtraCommandsHeaderProperty =
+            DependencyProperty.Register("ExtraCommandsHeader", typeof(object), typeof(DataGridViewPanel),
+                new PropertyMetadata(null, new PropertyChangedCallback(OnExtraCommandsHeaderChanged)));
+
         public static readonly DependencyProperty ItemsTypeProperty =
             DependencyProperty.Register("ItemsType", typeof(Type), typeof(DataGridViewPanel),
                 new PropertyMetadata(null, new PropertyChangedCallback(OnItemsTypeChanged)));
@@ -76,6 +80,15 @@ namespace Velrero.Client.Controls.DataGridView
         {
             get { return (object)GetValue(HeaderLeftContentProperty); }
             set { SetValue(HeaderLeftContentProperty, value); }
+        }
+
+        /// <summary>
+        /// An extra command (an AppBarButton) shown first in the panel's command bar.
+        /// </summary>
+        public object ExtraCommandsHeader
+        {
+            get { return (object)GetValue(ExtraCommandsHeaderProperty); }
+            set { SetValue(ExtraCommandsHeaderProperty, value); }
         }
 
         public Type ItemsType
@@ -138,6 +151,20 @@ namespace Velrero.Client.Controls.DataGridView
             {
 
                 dataGridViewPanel.HeaderLeftContentPresenter.Content = args.NewValue;
+            }
+        }
+
+        private static void OnExtraCommandsHeaderChanged(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs args)
+        {
+            DataGridViewPanel dataGridViewPanel = dependencyObject as DataGridViewPanel;
+
+            if (dataGridViewPanel != null)
+            {
+                if (args.OldValue is ICommandBarElement oldCommand)
+                    dataGridViewPanel.PanelCommandBar.PrimaryCommands.Remove(oldCommand);
+
+                if (args.NewValue is ICommandBarElement newCommand)
+                    dataGridViewPanel.PanelCommandBar.PrimaryCommands.Insert(0, newCommand);
             }
         }
 

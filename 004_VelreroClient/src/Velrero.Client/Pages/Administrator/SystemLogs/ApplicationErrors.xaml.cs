@@ -118,10 +118,14 @@ namespace Velrero.Client.Pages.Administrator.SystemLogs
             if (e.Row is AppLoggerRecord record)
             {
                 DetailsTabView.Load(record);
+                LogDetailsView.Load(record.ErrorId);
+                LogDiagnosticsView.Load(record.ErrorId);
                 return;
             }
 
             DetailsTabView.Load(null);
+            LogDetailsView.Clear();
+            LogDiagnosticsView.Clear();
         }
 
         private void ApplicationErrors_Unloaded(object sender, RoutedEventArgs e)

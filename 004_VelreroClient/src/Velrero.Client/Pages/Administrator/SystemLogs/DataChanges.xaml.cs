@@ -105,10 +105,12 @@ namespace Velrero.Client.Pages.Administrator.SystemLogs
             if (e.Row is DataChangeRecord record)
             {
                 DetailsTabView.Load(record);
+                LogPayloadView.Load(record.Id.ToString());
                 return;
             }
 
             DetailsTabView.Load(null);
+            LogPayloadView.Clear();
         }
 
         private void DataChanges_Unloaded(object sender, RoutedEventArgs e)
