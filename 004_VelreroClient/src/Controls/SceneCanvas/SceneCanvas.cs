@@ -14,38 +14,6 @@ namespace Velrero.Client.Controls.SceneCanvas;
 
 public sealed partial class SceneCanvas : UserControl
 {
-    /// <summary>
-    /// Represents the internal mouse interaction mode of the scene canvas.
-    /// </summary>
-    internal enum InteractionMode
-    {
-        None,
-        Pan,
-        Resize,
-        Move,
-        Rotate,
-        AreaSelection,
-        GuidePlacement
-    }
-
-    /// <summary>
-    /// Represents the currently active resize handle.
-    /// </summary>
-    internal enum ResizeHandle
-    {
-        None,
-        TopLeft,
-        TopCenter,
-        TopRight,
-        MiddleLeft,
-        MiddleRight,
-        BottomLeft,
-        BottomCenter,
-        BottomRight,
-        LineStart,
-        LineEnd
-    }
-
     private const float RulerTopHeightPx = 28f;
     private const float RulerLeftWidthPx = 28f;
     private const int RulerMinorDivisionCount = 10;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using Velrero.Client.Dialogs.SceneCanvas;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.System;
@@ -174,7 +173,7 @@ namespace Velrero.Client.Controls.SceneCanvas
         {
             foreach (var movingObject in _movingObjects)
             {
-                if (ReferenceEquals(movingObject.sceneObject, sceneObject))
+                if (ReferenceEquals(movingObject.SceneObject, sceneObject))
                 {
                     return true;
                 }
@@ -759,12 +758,11 @@ namespace Velrero.Client.Controls.SceneCanvas
 
         private void CancelEditingInteraction()
         {
-            if (_interactionMode is InteractionMode.MoveObject
-                or InteractionMode.ResizeObject
-                or InteractionMode.RotateObject
-                or InteractionMode.DrawObject
-                or InteractionMode.MoveGuideLine
-                or InteractionMode.MoveGuideDot)
+            if (_interactionMode is InteractionMode.MovingObject
+                or InteractionMode.ResizingObject
+                or InteractionMode.RotatingObject
+                or InteractionMode.MovingLinePoint
+                or InteractionMode.MovingGuideLine)
             {
                 _Canvas.ReleasePointerCaptures();
                 _interactionMode = InteractionMode.None;
@@ -801,7 +799,7 @@ namespace Velrero.Client.Controls.SceneCanvas
             return CreateHistorySnapshot();
         }
 
-        private void PushUndoSnapshot(SceneCanvasHistorySnapshot? snapshot, bool changed)
+        private void PushUndoSnapshot(SceneCanvasHistorySnapshot? snapshot, bool changed = true)
         {
             if (!changed || snapshot is null || _isApplyingHistory)
             {

@@ -301,14 +301,14 @@ public sealed partial class SceneCanvas : UserControl
         SelectionChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    private void RaiseSelectionGeometryChanged(SceneCanvasObject sceneObject = null)
+    private void RaiseSelectionGeometryChanged(SceneCanvasObject reference = null)
     {
         if (_selectedObjects.Count == 0)
         {
             return;
         }
 
-        if (sceneObject != null && !_selectedObjects.Contains(sceneObject))
+        if (reference != null && !_selectedObjects.Contains(reference))
         {
             return;
         }

@@ -1129,7 +1129,7 @@ public sealed partial class SceneCanvasLab : Page
 
         if (_isLibraryDragPreviewActive)
         {
-            _SceneCanvas.UpdateExternalDragPreview(dropPosition, applyMagnet: true, ignoreMagnet: modifierPressed);
+            _SceneCanvas.UpdateExternalDragPreview(dropPosition, useMagnet: true, suppressMagnet: modifierPressed);
             return true;
         }
 
@@ -1147,8 +1147,8 @@ public sealed partial class SceneCanvasLab : Page
         _SceneCanvas.BeginExternalDragPreview(
             initialSceneObject,
             dropPosition,
-            applyMagnet: true,
-            ignoreMagnet: modifierPressed);
+            useMagnet: true,
+            suppressMagnet: modifierPressed);
 
         _isLibraryDragPreviewActive = true;
         return true;

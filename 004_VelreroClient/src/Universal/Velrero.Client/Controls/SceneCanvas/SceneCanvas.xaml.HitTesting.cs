@@ -9,8 +9,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Windows.System;
 using Windows.UI.Core;
-using Velrero.Game.Data;
-using Velrero.Client.Controls.SceneCanvas.Objects;
 
 namespace Velrero.Client.Controls.SceneCanvas;
 
@@ -222,7 +220,7 @@ public sealed partial class SceneCanvas
 
                 var pointerMeters = ScreenToWorld(ToVector2(point.Position), rect);
                 var enableGuideMagnet = !e.KeyModifiers.HasFlag(VirtualKeyModifiers.Control);
-                var targetPosition = _activeGuideIsVertical ? pointerMeters.X : pointerMeters.Y;
+                double targetPosition = _activeGuideIsVertical ? pointerMeters.X : pointerMeters.Y;
                 targetPosition = SnapToStep(targetPosition, PrecisionMeters);
                 if (enableGuideMagnet && MagnetEnabled)
                 {
@@ -345,7 +343,7 @@ public sealed partial class SceneCanvas
                         _manipulationPivotWorld,
                         _activeResizeHandle,
                         pointerMetersForSize,
-                        maintainAspect: true,
+                        snapToStep: true,
                         PrecisionMeters);
                     candidateBounds = ApplyPrecision(candidateBounds);
 
@@ -554,7 +552,7 @@ public sealed partial class SceneCanvas
             }
 
             var worldPoint = ScreenToWorld(ToVector2(pointerPixels), sceneViewportPixels);
-            var currentHoverObject = HitTestSceneObject(worldPoint, preferSelected: true);
+            var currentHoverObject = HitTestSceneObject(worldPoint, true);
             if (currentHoverObject is not null)
             {
                 SetCursor(CanEditObjects() && currentHoverObject.CanMove
