@@ -42,10 +42,17 @@ namespace Velrero.Client.Views
 
         public void Load(string key)
         {
-            _currentKey = key;
-
             var result = AppLoggerRecord.Get(key).GetAwaiter().GetResult();
-            LoadValues(result.Success && result.Item != null ? result.Item : new AppLoggerRecord());
+            Load(result.Success && result.Item != null ? result.Item : new AppLoggerRecord());
+            _currentKey = key;
+        }
+
+        public void Load(AppLoggerRecord log)
+        {
+            ArgumentNullException.ThrowIfNull(log);
+
+            _currentKey = log.ErrorId;
+            LoadValues(log);
             MarkSaved();
         }
 

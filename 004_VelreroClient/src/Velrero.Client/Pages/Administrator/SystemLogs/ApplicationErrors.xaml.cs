@@ -118,8 +118,8 @@ namespace Velrero.Client.Pages.Administrator.SystemLogs
             if (e.Row is AppLoggerRecord record)
             {
                 DetailsTabView.Load(record);
-                LogDetailsView.Load(record.ErrorId);
-                LogDiagnosticsView.Load(record.ErrorId);
+                LogDetailsView.Load(record);
+                LogDiagnosticsView.Load(record);
                 return;
             }
 
