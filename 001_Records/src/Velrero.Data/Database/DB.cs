@@ -9,7 +9,6 @@ namespace Velrero.Data.Database
 	public static partial class DB
 	{
 		private static string? _connectionString;
-		private static int _commandTimeoutSeconds = 30;
 
 		static DB()
 		{
@@ -48,7 +47,6 @@ namespace Velrero.Data.Database
 
 			NpgsqlConnection.ClearAllPools(); // a new login is checked against the server, not an idle pooled connection
 			_connectionString = builder.ConnectionString;
-			_commandTimeoutSeconds = commandTimeoutSeconds;
 		}
 
 		public static NpgsqlConnection Open()
@@ -97,7 +95,7 @@ namespace Velrero.Data.Database
 			{
 				await using var connection = CreateConnection();
 				await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
-				var command = new CommandDefinition(sql, param, commandTimeout: _commandTimeoutSeconds, cancellationToken: cancellationToken);
+				var command = new CommandDefinition(sql, param, cancellationToken: cancellationToken);
 				store(result, await query(connection, command).ConfigureAwait(false));
 				result.Success = true;
 			}
