@@ -30,15 +30,16 @@ public class WebApiTests : IDisposable
 	[Fact]
 	public async Task Latest_names_the_newest_zip_with_size_and_sha256_and_its_url_downloads_it()
 	{
-		AddZip("Velrero_Client_1_2_3.zip", 1000);
-		var newest = AddZip("Velrero_Client_1_4_0.zip", 2000);
+		AddZip("Velrero_Client_1_9_0.zip", 1000);
+		var newest = AddZip("Velrero_Client_1_10_0.zip", 2000);
+		AddZip("Velrero_Client_2_beta_0.zip", 10);
 		AddZip("Velrero_Server_9_9_9.zip", 10);
 		await StartServer(_releases);
 
 		var latest = await _http.GetFromJsonAsync<Latest>("/latest.json");
 		var download = await _http.GetByteArrayAsync(latest!.Url);
 
-		Assert.Equal(new Latest("Velrero_Client_1_4_0.zip", "/Velrero_Client_1_4_0.zip", "1.4.0", 2000,
+		Assert.Equal(new Latest("Velrero_Client_1_10_0.zip", "/Velrero_Client_1_10_0.zip", "1.10.0", 2000,
 			Convert.ToHexString(SHA256.HashData(newest)).ToLowerInvariant()), latest);
 		Assert.Equal(newest, download);
 	}

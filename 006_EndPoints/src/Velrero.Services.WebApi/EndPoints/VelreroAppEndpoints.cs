@@ -129,7 +129,7 @@ namespace Velrero.Services.WebApi.EndPoints
                 if (!TryExtractVersion(name, out var version))
                     continue;
 
-                if (bestVersion is null || string.Compare(version, bestVersion, StringComparison.Ordinal) > 0)
+                if (bestVersion is null || Version.Parse(version) > Version.Parse(bestVersion))
                 {
                     bestVersion = version;
                     bestPath = f;
@@ -232,7 +232,7 @@ namespace Velrero.Services.WebApi.EndPoints
             if (!parts[5].Equals("zip", StringComparison.OrdinalIgnoreCase)) return false;
 
             version = $"{parts[2]}.{parts[3]}.{parts[4]}";
-            return true;
+            return Version.TryParse(version, out _);
         }
 
         private static string ComputeSha256Hex(string filePath)
