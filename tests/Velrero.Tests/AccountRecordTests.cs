@@ -50,6 +50,10 @@ public class AccountRecordTests
 		var changed = await current.ChangeCurrentPassword("new-secret");
 
 		Assert.True(changed.Success && changed.Item, changed.ErrorMessage);
+		NpgsqlConnection.ClearAllPools();
+		var afterChange = await AccountRecord.GetCurrentAccount();
+		Assert.True(afterChange.Success, afterChange.ErrorMessage);
+		Assert.Equal(name, afterChange.Item!.AccountName);
 		TestDb.Login(name, "new-secret");
 		Assert.Throws<PostgresException>(() => TestDb.Login(name, "old-secret"));
 	}

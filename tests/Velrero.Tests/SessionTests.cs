@@ -20,12 +20,15 @@ public class SessionTests
 	{
 		TestDb.LoginAsAdmin();
 		var name = TestDb.NewName("user_");
+		var admin = TestDb.NewName("admin_");
 		await AccountRecord.Create("Ewa", "Lis", name, "pw");
+		await AccountRecord.Create("Mara", "Nowak", admin, "pw");
+		await new AccountRecord { AccountName = admin }.SetSuperAdmin(true);
 		var client = NewClient();
 		TestDb.Login(name, "pw", client.BuildDatabaseApplicationName());
 		using var connection = DB.Open();
 
-		TestDb.LoginAsAdmin();
+		TestDb.Login(admin, "pw"); // a superadmin account, not a PostgreSQL superuser
 		var sessions = await ActiveSessionRecord.GetAll();
 
 		Assert.True(sessions.Success, sessions.ErrorMessage);

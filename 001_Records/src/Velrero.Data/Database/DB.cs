@@ -64,6 +64,9 @@ namespace Velrero.Data.Database
 			}
 		}
 
+		internal static void UsePassword(string password)
+			=> _connectionString = new NpgsqlConnectionStringBuilder(_connectionString) { Password = password }.ConnectionString;
+
 		private static NpgsqlConnection CreateConnection()
 			=> new(_connectionString ?? throw new InvalidOperationException("The database has not been initialised: call DB.InitPostgreSQL first."));
 

@@ -174,12 +174,20 @@ $$;
 
 -- Sessions ------------------------------------------------------------------------------------------
 
+-- pg_stat_activity shows other roles' sessions in full only to a superuser: administrators read it through
+-- a function that runs as its owner.
+CREATE FUNCTION velrero.active_sessions_get() RETURNS SETOF pg_stat_activity
+LANGUAGE plpgsql SECURITY DEFINER SET search_path = pg_catalog AS $$
+BEGIN
+    PERFORM velrero.require_admin();
+    RETURN QUERY SELECT * FROM pg_stat_activity WHERE backend_type = 'client backend';
+END $$;
+
 CREATE VIEW velrero.v_active_sessions AS
 SELECT a.first_name, a.last_name, s.usename::text AS account_name, a.department, s.state, s.application_name,
        s.datname::text AS database_name, s.client_addr, s.client_port, s.pid
-FROM pg_stat_activity s
-LEFT JOIN velrero.accounts a ON a.account_name = s.usename
-WHERE s.backend_type = 'client backend';
+FROM velrero.active_sessions_get() s
+LEFT JOIN velrero.accounts a ON a.account_name = s.usename;
 
 GRANT SELECT ON velrero.v_active_sessions TO PUBLIC;
 

@@ -52,11 +52,17 @@ namespace Velrero.Data.Records
 				"SELECT * FROM velrero.current_account_get();");
 		}
 
-		public Task<DB.SingleResult<bool>> ChangeCurrentPassword(string password)
+		public async Task<DB.SingleResult<bool>> ChangeCurrentPassword(string password)
 		{
-			return DB.QuerySingleAsync<bool>(
+			var result = await DB.QuerySingleAsync<bool>(
 				"SELECT velrero.current_account_change_password(@Password);",
 				new { Password = password });
+			if (result.Success && result.Item)
+			{
+				DB.UsePassword(password); // the session's later connections log in with the new password
+			}
+
+			return result;
 		}
 
 		public static Task<DB.Result<AccountRecord>> GetAll()
