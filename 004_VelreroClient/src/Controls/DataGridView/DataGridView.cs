@@ -217,7 +217,7 @@ namespace Velrero.Client.Controls.DataGridView
             _table.ItemsSource = _itemsSource?.Cast<object>().Where(Matches).ToList();
         }
 
-        private List<object> VisibleRows() => _table.ItemsSource?.Cast<object>().ToList() ?? [];
+        private List<object> VisibleRows() => _table.ItemsSource as List<object> ?? [];
 
         private void Table_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -316,6 +316,11 @@ namespace Velrero.Client.Controls.DataGridView
                 if (value is not IComparable comparable || !TryConvert(rule.Value, type, out var bound))
                 {
                     return rule.Comparison == FilterComparison.NotEquals && value is null;
+                }
+
+                if (value is DateTime dateTime)
+                {
+                    comparable = dateTime.Date; // a picked date (00:00) means that whole day, as SqlFilterBuilder.BuildDateTimeClause reads it
                 }
 
                 var order = comparable.CompareTo(bound);

@@ -12,18 +12,27 @@ namespace Velrero.Client.Controls
 {
     /// <summary>
     /// Plays an <see cref="AnimatedBackgroundAnimationSettings"/>: the background image, and nodes (circles, icons and
-    /// the edges between them) that enter on one side and scroll towards <see cref="AnimatedBackgroundAnimationSettings.Direction"/>.
+    /// the edges between them) that enter on one side and scroll towards <see cref="AnimatedBackgroundAnimationSettings.Direction"/>,
+    /// kept apart by their collision settings, and the fireworks of <see cref="AnimatedBackgroundAnimationSettings.FireworksEnabled"/>.
     /// </summary>
     public sealed partial class AnimatedBackground : UserControl
     {
+        private const double ExplosionSpeed = 10; // a particle's greatest speed as its rocket bursts, per frame
+        private const float MinParticleSize = 0.5f; // a particle shrunk below this is gone
+
         private readonly CanvasAnimatedControl _canvas = new() { ClearColor = Colors.Transparent };
         private readonly object _sync = new();
         private readonly List<Node> _nodes = [];
         private readonly List<CanvasBitmap> _icons = [];
+        private readonly List<Spark> _rockets = [];
+        private readonly List<Spark> _particles = [];
         private readonly Random _random = new();
         private AnimatedBackgroundAnimationSettings _animation = new();
         private CanvasBitmap? _backgroundImage;
+        private CanvasRenderTarget? _fireworksLayer;
+        private Size _fireworksLayerSize;
         private double _spawnDue;
+        private double _launchDue;
         private int _loadVersion;
 
         public AnimatedBackground()
@@ -45,6 +54,11 @@ namespace Velrero.Client.Controls
                     _animation = value ?? new();
                     _nodes.Clear();
                     _spawnDue = 0;
+                    _rockets.Clear();
+                    _particles.Clear();
+                    _launchDue = 0;
+                    _fireworksLayer?.Dispose();
+                    _fireworksLayer = null;
                 }
 
                 _canvas.ClearColor = ParseColor(_animation.BackgroundColor, Colors.Transparent);
@@ -125,7 +139,133 @@ namespace Velrero.Client.Controls
                     node.Age += seconds;
                 }
 
-                _nodes.RemoveAll(node => IsOutside(settings, size, node));
+                for (var pass = 0; pass < settings.CollisionIterations; pass++)
+                {
+                    for (var i = 0; i < _nodes.Count; i++)
+                    {
+                        for (var j = i + 1; j < _nodes.Count; j++)
+                        {
+                            Separate(settings, _nodes[i], _nodes[j], pass == 0 ? seconds : 0);
+                        }
+                    }
+                }
+
+                foreach (var node in _nodes.Where(node => node.LeftAt is null && IsOutside(settings, size, node)))
+                {
+                    node.LeftAt = node.Age;
+                }
+
+                _nodes.RemoveAll(node => node.Age - node.LeftAt >= settings.FadeOut / 1000);
+
+                if (settings.FireworksEnabled)
+                {
+                    UpdateFireworks(settings, size, seconds);
+                }
+            }
+        }
+
+        // Keeps two nodes CollisionPadding apart, edge to edge. Each pass moves them apart by a share of the overlap
+        // beyond the slop; once a frame (seconds > 0) a spring pushes them apart and damping and friction take from
+        // their relative motion.
+        private static void Separate(AnimatedBackgroundAnimationSettings settings, Node a, Node b, double seconds)
+        {
+            var delta = b.Position - a.Position;
+            var distance = delta.Length();
+            var overlap = a.Radius + b.Radius + settings.CollisionPadding - distance;
+            if (overlap <= settings.CollisionSlopPx)
+            {
+                return;
+            }
+
+            var normal = distance > 0 ? delta / distance : Vector2.UnitX;
+            var correction = normal * (float)(Math.Min((overlap - settings.CollisionSlopPx) * settings.CollisionPositionCorrection, settings.CollisionMaxCorrectionPx) / 2);
+            a.Position -= correction;
+            b.Position += correction;
+
+            if (seconds > 0)
+            {
+                var relative = b.Velocity - a.Velocity;
+                var closing = Vector2.Dot(relative, normal);
+                var change = normal * (float)(overlap * settings.CollisionSeparationSpring * seconds - closing * settings.CollisionImpulseDamping)
+                    - (relative - normal * closing) * (float)settings.CollisionTangentFriction;
+                a.Velocity -= change / 2;
+                b.Velocity += change / 2;
+            }
+        }
+
+        // Fireworks: rocket and particle speeds, gravity, resistance and shrink are per frame at 60 frames a second.
+        private void UpdateFireworks(AnimatedBackgroundAnimationSettings settings, Size size, double seconds)
+        {
+            var frames = (float)(seconds * 60);
+
+            _launchDue += seconds * 1000;
+            if (_launchDue >= settings.FireworksLaunchIntervalMs)
+            {
+                _launchDue = 0;
+                if (_rockets.Count < settings.FireworksMaxRockets)
+                {
+                    _rockets.Add(Launch(settings, size));
+                }
+            }
+
+            foreach (var rocket in _rockets)
+            {
+                rocket.Velocity.Y += (float)settings.FireworksRocketGravity * frames;
+                rocket.Position += rocket.Velocity * frames;
+            }
+
+            // A rocket explodes at the top of its climb.
+            foreach (var rocket in _rockets.Where(rocket => rocket.Velocity.Y >= 0))
+            {
+                Explode(settings, rocket);
+            }
+
+            _rockets.RemoveAll(rocket => rocket.Velocity.Y >= 0);
+
+            foreach (var particle in _particles)
+            {
+                particle.Velocity *= (float)Math.Pow(settings.FireworksParticleResistance, frames);
+                particle.Velocity.Y += (float)settings.FireworksParticleGravity * frames;
+                particle.Position += particle.Velocity * frames;
+                particle.Size *= (float)Math.Pow(particle.Shrink, frames);
+            }
+
+            _particles.RemoveAll(particle => particle.Size < MinParticleSize);
+            if (_particles.Count > settings.FireworksMaxParticles)
+            {
+                _particles.RemoveRange(0, _particles.Count - Math.Max(0, settings.FireworksMaxParticles));
+            }
+        }
+
+        private Spark Launch(AnimatedBackgroundAnimationSettings settings, Size size)
+        {
+            var colors = settings.FireworksColors;
+            return new Spark
+            {
+                Position = new Vector2((float)(_random.NextDouble() * size.Width), (float)(size.Height - settings.FireworksLaunchBottomOffset)),
+                Velocity = new Vector2(
+                    (float)((_random.NextDouble() - 0.5) * settings.FireworksRocketHorizontalVelocity),
+                    (float)-(settings.FireworksRocketVelocityMin + _random.NextDouble() * settings.FireworksRocketVelocityRange)),
+                Size = (float)settings.FireworksRocketSize,
+                Color = colors.Length == 0 ? Colors.White : ParseColor(colors[_random.Next(colors.Length)], Colors.White)
+            };
+        }
+
+        private void Explode(AnimatedBackgroundAnimationSettings settings, Spark rocket)
+        {
+            var count = settings.FireworksExplosionMinParticles + _random.Next(Math.Max(0, settings.FireworksExplosionExtraParticles) + 1);
+            for (var i = 0; i < count; i++)
+            {
+                var angle = _random.NextDouble() * Math.PI * 2;
+                var speed = Math.Cos(_random.NextDouble() * Math.PI / 2) * ExplosionSpeed;
+                _particles.Add(new Spark
+                {
+                    Position = rocket.Position,
+                    Velocity = new Vector2((float)(Math.Cos(angle) * speed), (float)(Math.Sin(angle) * speed)),
+                    Size = (float)settings.FireworksParticleSize,
+                    Shrink = (float)(settings.FireworksParticleShrinkMin + _random.NextDouble() * settings.FireworksParticleShrinkRange),
+                    Color = rocket.Color
+                });
             }
         }
 
@@ -154,7 +294,42 @@ namespace Velrero.Client.Controls
 
                 using var composed = Compose(settings.BlendMode, background, nodes);
                 args.DrawingSession.DrawImage(composed);
+
+                if (settings.FireworksEnabled && size.Width > 0 && size.Height > 0)
+                {
+                    DrawFireworks(sender, args.DrawingSession, settings, size);
+                }
             }
+        }
+
+        // The fireworks stay on a layer of their own: each frame the fade fill takes FireworksFadeFillAlpha of what is
+        // there, so rockets and particles leave trails, before they are drawn again.
+        private void DrawFireworks(ICanvasAnimatedControl sender, CanvasDrawingSession target, AnimatedBackgroundAnimationSettings settings, Size size)
+        {
+            if (_fireworksLayer is null || _fireworksLayer.Device != sender.Device || _fireworksLayerSize != size)
+            {
+                _fireworksLayer?.Dispose();
+                _fireworksLayer = new CanvasRenderTarget(sender, size);
+                _fireworksLayerSize = size;
+            }
+
+            var fadeAlpha = (byte)(255 * Math.Clamp(settings.FireworksFadeFillAlpha, 0, 1));
+            using (var session = _fireworksLayer.CreateDrawingSession())
+            using (var fade = new ColorSourceEffect { Color = Color.FromArgb(fadeAlpha, 0, 0, 0) })
+            {
+                session.DrawImage(fade, Vector2.Zero, _fireworksLayer.Bounds, 1, CanvasImageInterpolation.Linear, CanvasComposite.DestinationOut);
+                foreach (var rocket in _rockets)
+                {
+                    session.FillCircle(rocket.Position, rocket.Size, rocket.Color);
+                }
+
+                foreach (var particle in _particles)
+                {
+                    session.FillCircle(particle.Position, particle.Size, WithAlpha(particle.Color, settings.FireworksParticleFlicker ? _random.NextDouble() : 1));
+                }
+            }
+
+            target.DrawImage(_fireworksLayer, Vector2.Zero, _fireworksLayer.Bounds, (float)Math.Clamp(settings.FireworksOpacity, 0, 1));
         }
 
         private void DrawNodes(CanvasDrawingSession session, AnimatedBackgroundAnimationSettings settings)
@@ -246,9 +421,13 @@ namespace Velrero.Client.Controls
                 || node.Position.Y > size.Height - settings.BoundsBottom + margin;
         }
 
-        // FadeIn: the milliseconds a new node takes to appear.
+        // FadeIn: the milliseconds a new node takes to appear; FadeOut: those it takes to go once it has left the bounds.
         private static double Fade(AnimatedBackgroundAnimationSettings settings, Node node)
-            => settings.FadeIn <= 0 ? 1 : Math.Clamp(node.Age * 1000 / settings.FadeIn, 0, 1);
+        {
+            var fadeIn = settings.FadeIn <= 0 ? 1 : Math.Clamp(node.Age * 1000 / settings.FadeIn, 0, 1);
+            var fadeOut = node.LeftAt is not { } leftAt || settings.FadeOut <= 0 ? 1 : Math.Clamp(1 - (node.Age - leftAt) * 1000 / settings.FadeOut, 0, 1);
+            return Math.Min(fadeIn, fadeOut);
+        }
 
         private static Rect FitRect(AnimatedBackgroundAnimationSettings settings, Size image, Size target)
         {
@@ -291,6 +470,16 @@ namespace Velrero.Client.Controls
             public int Icon;
             public int Links;
             public double Age;
+            public double? LeftAt;
+        }
+
+        private sealed class Spark
+        {
+            public Vector2 Position;
+            public Vector2 Velocity;
+            public float Size;
+            public float Shrink;
+            public Color Color;
         }
     }
 }
