@@ -77,6 +77,30 @@ public class ImageSyncTests : IDisposable
 	}
 
 	[Fact]
+	public async Task Scan_keeps_the_rows_of_an_unreadable_folder_and_a_locked_output_and_goes_on()
+	{
+		CreateImage("A1/kept.png", 30, 30, ImageFormat.Png);
+		CreateImage("A2/removed.png", 30, 30, ImageFormat.Png);
+		await Run("scan");
+
+		File.Delete(Path.Combine(Source, "A2/removed.png"));
+		File.SetUnixFileMode(Path.Combine(Source, "A1"), UnixFileMode.None);
+		File.SetUnixFileMode(Path.Combine(Destination, "64x64", "A2"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+		var blocked = await Run("scan");
+		File.SetUnixFileMode(Path.Combine(Source, "A1"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+		File.SetUnixFileMode(Path.Combine(Destination, "64x64", "A2"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+		var freed = await Run("scan");
+
+		Assert.True(blocked.ExitCode == 0, blocked.Output);
+		Assert.Contains("Synced: 0, Deleted: 0, Skipped: 0", blocked.Output);
+		Assert.False(File.Exists(Output("128x128", "A2/removed.png")));
+		Assert.Contains("Synced: 0, Deleted: 1, Skipped: 1", freed.Output);
+		Assert.True(File.Exists(Output("64x64", "A1/kept.png")));
+		Assert.False(File.Exists(Output("64x64", "A2/removed.png")));
+		Assert.Equal(1, await TestDb.AdminScalar<long>("SELECT count(*) FROM velrero.products_images;"));
+	}
+
+	[Fact]
 	public async Task Watch_scans_first_then_renders_a_dropped_file_and_stops_cleanly_on_ctrl_c()
 	{
 		CreateImage("initial.png", 20, 20, ImageFormat.Png);
@@ -145,7 +169,14 @@ public class ImageSyncTests : IDisposable
 
 	private static Process Start(string[] args, StringBuilder output)
 	{
-		var start = new ProcessStartInfo("dotnet") { WorkingDirectory = AppDirectory.Value, RedirectStandardOutput = true, RedirectStandardError = true };
+		// Root runs the service without the DAC override capabilities, so that folder permissions bind it as they bind a user.
+		var start = new ProcessStartInfo(Environment.IsPrivilegedProcess ? "setpriv" : "dotnet") { WorkingDirectory = AppDirectory.Value, RedirectStandardOutput = true, RedirectStandardError = true };
+		if (Environment.IsPrivilegedProcess)
+		{
+			start.ArgumentList.Add("--bounding-set=-dac_override,-dac_read_search");
+			start.ArgumentList.Add("dotnet");
+		}
+
 		start.ArgumentList.Add(Path.Combine(AppDirectory.Value, "Velrero.Services.ImageSync.dll"));
 		args.ToList().ForEach(start.ArgumentList.Add);
 		var process = Process.Start(start)!;

@@ -55,6 +55,7 @@ internal sealed class ImageSyncEngine : IDisposable
 
         var recordsByRelativePath = recordsResult.Items.ToDictionary(x => x.RelativePath, StringComparer.OrdinalIgnoreCase);
         var seenRelativePaths = new ConcurrentDictionary<string, byte>(StringComparer.OrdinalIgnoreCase);
+        var unreadableDirectories = new List<string>();
         var synced = 0;
         var skipped = 0;
         var deleted = 0;
@@ -65,7 +66,7 @@ internal sealed class ImageSyncEngine : IDisposable
             MaxDegreeOfParallelism = FullScanParallelism
         };
 
-        await Parallel.ForEachAsync(EnumerateSourceFilesSafe(), parallelOptions, async (fullPath, token) =>
+        await Parallel.ForEachAsync(EnumerateSourceFilesSafe(unreadableDirectories), parallelOptions, async (fullPath, token) =>
         {
             token.ThrowIfCancellationRequested();
 
@@ -101,7 +102,9 @@ internal sealed class ImageSyncEngine : IDisposable
             {
                 ct.ThrowIfCancellationRequested();
 
-                if (seenRelativePaths.ContainsKey(record.RelativePath))
+                // A folder that could not be read keeps its records: its files were not seen, not removed.
+                if (seenRelativePaths.ContainsKey(record.RelativePath) ||
+                    unreadableDirectories.Any(directory => directory == "." || record.RelativePath.StartsWith(directory + "/", StringComparison.OrdinalIgnoreCase)))
                 {
                     continue;
                 }
@@ -265,9 +268,24 @@ internal sealed class ImageSyncEngine : IDisposable
     private async Task<bool> DeleteByRelativePathAsync(string relativePath, CancellationToken ct, string logMessage)
     {
         var removedOutputs = false;
+        var failedOutputs = false;
         foreach (var size in _options.Sizes)
         {
-            removedOutputs |= DeleteOutputIfExists(BuildDestinationPath(size, relativePath), Path.Combine(_options.DestinationRoot, size.FolderName));
+            try
+            {
+                removedOutputs |= DeleteOutputIfExists(BuildDestinationPath(size, relativePath), Path.Combine(_options.DestinationRoot, size.FolderName));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                ConsoleHelpers.WriteError("[ERROR] " + relativePath + " | " + ex.Message);
+                failedOutputs = true;
+            }
+        }
+
+        if (failedOutputs)
+        {
+            // The record stays, so that the next scan deletes what is left.
+            return false;
         }
 
         var deleteResult = await ImageSyncRepository.DeleteAsync(relativePath, ct);
@@ -281,7 +299,7 @@ internal sealed class ImageSyncEngine : IDisposable
         return removedOutputs || changedInDb;
     }
 
-    private IEnumerable<string> EnumerateSourceFilesSafe()
+    private IEnumerable<string> EnumerateSourceFilesSafe(List<string> unreadableDirectories)
     {
         var stack = new Stack<string>();
         stack.Push(_options.SourceRoot);
@@ -298,6 +316,7 @@ internal sealed class ImageSyncEngine : IDisposable
             catch (Exception ex)
             {
                 ConsoleHelpers.WriteWarning($"[WARN] Cannot read directory '{currentDirectory}': {ex.Message}");
+                unreadableDirectories.Add(ToRelativePath(currentDirectory));
                 continue;
             }
             foreach (var dir in subDirs)
@@ -313,6 +332,7 @@ internal sealed class ImageSyncEngine : IDisposable
             catch (Exception ex)
             {
                 ConsoleHelpers.WriteWarning($"[WARN] Cannot read files from '{currentDirectory}': {ex.Message}");
+                unreadableDirectories.Add(ToRelativePath(currentDirectory));
                 continue;
             }
 
