@@ -131,7 +131,8 @@ internal sealed class ImageSyncEngine : IDisposable
 
     private async Task ProcessPathAsync(string fullPath, PendingAction expectedAction, CancellationToken ct)
     {
-        var task = _activeTasks.AddOrUpdate(fullPath, _ => SyncLogicAsync(), (_, existing) => SyncLogicAsync());
+        // A path whose sync still runs keeps its pending action for a later pass instead of a second sync.
+        var task = _activeTasks.AddOrUpdate(fullPath, _ => SyncLogicAsync(), (_, existing) => existing.IsCompleted ? SyncLogicAsync() : existing);
         await task;
 
         async Task SyncLogicAsync()
@@ -159,6 +160,11 @@ internal sealed class ImageSyncEngine : IDisposable
                 if (freshAction != expectedAction) _pending[fullPath] = freshAction;
 
                 await SyncRelativePathAsync(relativePath, fresh: true, ct);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                ConsoleHelpers.WriteError($"Image Sync: {fullPath} | {ex.Message}");
+                _pending.TryAdd(fullPath, expectedAction);
             }
             finally
             {
@@ -242,9 +248,12 @@ internal sealed class ImageSyncEngine : IDisposable
         var dbResult = await ImageSyncRepository.DeleteAsync(relativePath, ct);
         if (dbResult.Success is false) return false;
 
-        if (originalName != null)
-            foreach (var path in Directory.EnumerateFiles(_options.DestinationRoot, $"{originalName}_var_*"))
-                TryDelete(path);
+        // The copies stand in the source's own output folder and its thumbs folders.
+        var outputFolder = Path.Combine(_options.DestinationRoot, Path.GetDirectoryName(relativePath) ?? "");
+        if (originalName != null && Directory.Exists(outputFolder))
+            foreach (var folder in Directory.EnumerateDirectories(outputFolder, "thumbs*").Prepend(outputFolder))
+                foreach (var path in Directory.EnumerateFiles(folder, $"{originalName}_var_*"))
+                    TryDelete(path);
 
         return !File.Exists($"{originalName}_var_*");
 

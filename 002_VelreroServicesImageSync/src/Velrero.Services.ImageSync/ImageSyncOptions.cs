@@ -42,7 +42,7 @@ internal sealed class ImageSyncOptions
         var dbDatabase = Config.GetStringValue("SYNC_DB_NAME",
             Config.GetStringValue("IIS_WWW_SITE_DB_NAME"));
         var DbPort = Config.GetIntValue("SYNC_DB_PORT",
-            Config.GetIntValue("IIS_WWW_SITE_DB_PORT"));
+            Config.GetIntValue("IIS_WWW_SITE_DB_PORT", 1433));
         var dbTimeout = Config.GetIntValue("SYNC_DB_TIMEOUT", 5);
         var dbCommandTimeout = Config.GetIntValue("SYNC_DB_COMMAND_TIMEOUT", 120);
         var dbPooling = Config.GetBoolValue("SYNC_DB_POOLING", true);

@@ -21,7 +21,7 @@ internal static class Program
             options.SourcePassword!);
 
         DB.Init(DB.DefaultIpAddress, options.DbDatabase, host: options.DbHost,
-            portOverride: 1433, dbUsername: options.DbUserName, dbPassword: options.DbPassword);
+            portOverride: options.DbPort, dbUsername: options.DbUserName, dbPassword: options.DbPassword);
         DB.Add(DB.Option(DB.Options.ConnectionTimeout, Convert.ToInt32(options.DbTimeout)));
         DB.Add(DB.Option(DB.Options.PoolingEnabled, options.DbPooling));
         DB.Add(DB.Option(DB.Options.PoolMinSize, Convert.ToInt32(options.DbMinPoolSize)));
@@ -43,7 +43,22 @@ internal static class Program
 
         using var engine = new ImageSyncEngine(options);
 
-        await engine.RunFullScanAsync(cts.Token);
+        try
+        {
+            if (mode == ImageSyncMode.Watch)
+            {
+                await engine.RunAsync(cts.Token);
+                return 0;
+            }
+
+            await engine.RunFullScanAsync(cts.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            ConsoleHelpers.WriteWarning("Image sync has been stopped.");
+            return 0;
+        }
+
         ConsoleHelpers.WriteSuccess("One-time scan completed.");
         return 0;
     }
