@@ -134,18 +134,34 @@ internal sealed partial class ImageSyncEngine : IDisposable
             return false;
 
         var sourceLastWriteUtc = fileInfo.LastWriteTimeUtc;
-        var resize = ImageResizer.ProcessFile(fullPath, _options.DestinationRoot, relativePath, sourceLastWriteUtc, _options.Sizes);
+        try
+        {
+            var resize = ImageResizer.ProcessFile(fullPath, _options.DestinationRoot, relativePath, sourceLastWriteUtc, _options.Sizes);
+        }
+        catch (Exception ex)
+        {
+            ConsoleHelpers.WriteError($"Cannot process {relativePath}: {ex.Message}");
+            return false;
+        }
 
         var item = BuildRecord(fullPath, relativePath);
-        _ = await ImageSyncRepository.UpsertAsync(item, ct);
+        var upsertResult = await ImageSyncRepository.UpsertAsync(item, ct);
+        if (!upsertResult.Success)
+        {
+            ConsoleHelpers.WriteError($"Cannot save {relativePath}: {upsertResult.ErrorMessage}");
+            return false;
+        }
 
         return true;
     }
 
     private async Task<bool> DeleteRecordAndCacheAsync(string relativePath, CancellationToken ct)
     {
-        _ = await ImageSyncRepository.DeleteAsync(relativePath, ct);
-        return true;
+        var deleteResult = await ImageSyncRepository.DeleteAsync(relativePath, ct);
+        if (!deleteResult.Success)
+            ConsoleHelpers.WriteError($"Cannot delete {relativePath}: {deleteResult.ErrorMessage}");
+
+        return deleteResult.Success;
     }
 
     private async Task<bool> WaitForFileStabilityAsync(

@@ -83,8 +83,8 @@ internal sealed class ImageSyncOptions
 
         var sizes = new[]
         {
-            ParseSize(Config.GetStringValue("IMAGE_SYNC_SIZE_SMALL"), 500, 500),
-            ParseSize(Config.GetStringValue("IMAGE_SYNC_SIZE_LARGE"), 900, 900)
+            ParseSize("IMAGE_SYNC_SIZE_SMALL", Config.GetStringValue("IMAGE_SYNC_SIZE_SMALL"), 500, 500),
+            ParseSize("IMAGE_SYNC_SIZE_LARGE", Config.GetStringValue("IMAGE_SYNC_SIZE_LARGE"), 900, 900)
         };
 
         return new ImageSyncOptions
@@ -118,7 +118,7 @@ internal sealed class ImageSyncOptions
         };
     }
 
-    private static ImageSize ParseSize(string? raw, int fallbackWidth, int fallbackHeight)
+    private static ImageSize ParseSize(string key, string? raw, int fallbackWidth, int fallbackHeight)
     {
         try
         {
@@ -134,14 +134,12 @@ internal sealed class ImageSyncOptions
                     if (!int.TryParse(parts[0], out int fallbackSize))
                     {
                         var defaultStr = $"{fallbackWidth}x{fallbackHeight}";
-                        Config.SetValue("IMAGE_SYNC_SIZE_SMALL", defaultStr);
-                        Config.SetValue("IMAGE_SYNC_SIZE_LARGE", defaultStr);
+                        Config.SetValue(key, defaultStr);
                         return new ImageSize(fallbackWidth, fallbackHeight);
                     }
 
                     string sizeString = $"{fallbackSize}x{fallbackSize}";
-                    Config.SetValue("IMAGE_SYNC_SIZE_SMALL", sizeString);
-                    Config.SetValue("IMAGE_SYNC_SIZE_LARGE", sizeString);
+                    Config.SetValue(key, sizeString);
 
                     return new ImageSize(fallbackSize, fallbackSize);
                 }
@@ -165,8 +163,7 @@ internal sealed class ImageSyncOptions
         {
             string sizeString = $"{fallbackWidth}x{fallbackHeight}";
 
-            Config.SetValue("IMAGE_SYNC_SIZE_SMALL", sizeString);
-            Config.SetValue("IMAGE_SYNC_SIZE_LARGE", sizeString);
+            Config.SetValue(key, sizeString);
 
             return new ImageSize(fallbackWidth, fallbackHeight);
         }
