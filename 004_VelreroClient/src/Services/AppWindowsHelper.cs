@@ -20,8 +20,8 @@ public static class AppWindowsHelper
             windowId,
             DisplayAreaFallback.Primary);
 
-        int x = (displayArea.WorkArea.Width - width) / 2;
-        int y = (displayArea.WorkArea.Height - height) / 2;
+        int x = displayArea.WorkArea.X + (displayArea.WorkArea.Width - width) / 2;
+        int y = displayArea.WorkArea.Y + (displayArea.WorkArea.Height - height) / 2;
 
         appWindow.MoveAndResize(new Windows.Graphics.RectInt32(x, y, width, height));
     }

@@ -21,8 +21,8 @@ namespace Velrero.Client.Helpers
 			var workArea = displayArea.WorkArea;
 
 			// Calculate top-left for centered window
-			int left = (workArea.Width - width) / 2;
-			int top = (workArea.Height - height) / 2;
+			int left = workArea.X + (workArea.Width - width) / 2;
+			int top = workArea.Y + (workArea.Height - height) / 2;
 
 			// Set position and size
 			appWindow.MoveAndResize(new Windows.Graphics.RectInt32(left, top, width, height));

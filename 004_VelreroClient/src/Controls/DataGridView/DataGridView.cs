@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using Velrero.Client.Dialogs;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
 using WinUI.TableView;
@@ -258,7 +259,14 @@ namespace Velrero.Client.Controls.DataGridView
                 csv.AppendLine(string.Join(';', columns.Select(c => CsvField(FormatValue(c.PropertyInfo.GetValue(row))))));
             }
 
-            await File.WriteAllTextAsync(file.Path, csv.ToString(), Encoding.UTF8);
+            try
+            {
+                await File.WriteAllTextAsync(file.Path, csv.ToString(), Encoding.UTF8);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                await MessageDialog.ShowMessageAsync(this, "Export failed", ex.Message);
+            }
         }
 
         private static string CsvField(string value)

@@ -121,9 +121,10 @@ namespace Velrero.Client.AppWindows
                 var result = await MessageDialog.ShowQuestionAsync(this, "Unsaved changes", "You have unsaved changes. Are you sure you want to leave this page?", "Yes", "No");
                 if (result != ContentDialogResult.Primary)
                 {
-                    GlobalValues.isEditing = false;
                     return;
                 }
+
+                GlobalValues.isEditing = false;
             }
 
             var navigableItem = GetNavigableItem(item);

@@ -28,7 +28,7 @@ public sealed partial class BlankPage2 : Page
         }
         catch (System.Exception err)
         {
-
+            Velrero.Client.Helpers.Logger.Error(err, nameof(BlankPage2), nameof(BlankPage2));
         }
     }
 

@@ -464,6 +464,7 @@ public sealed partial class SceneCanvas
             case InteractionMode.MovingGuideLine:
             case InteractionMode.ResizingObject:
             case InteractionMode.RotatingObject:
+            case InteractionMode.MovingLinePoint:
                 EndInteractionHistory(_interactionChanged);
                 break;
             default:
