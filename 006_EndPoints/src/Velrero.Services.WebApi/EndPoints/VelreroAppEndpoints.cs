@@ -17,7 +17,7 @@ namespace Velrero.Services.WebApi.EndPoints
         );
 
         private static readonly object _lock = new();
-        public static VelreroClientVersion? _latest = null;
+        private static VelreroClientVersion? _latest;
         private static FileSystemWatcher? _watcher;
         private static CancellationTokenSource? _debounceCts;
 
@@ -239,8 +239,7 @@ namespace Velrero.Services.WebApi.EndPoints
         {
             using var sha = SHA256.Create();
             using var fs = File.OpenRead(filePath);
-            var hash = sha.ComputeHash(fs);
-            return Convert.ToHexString(hash).ToLowerInvariant(); // lower-case hex, no dashes
+            return Convert.ToHexString(sha.ComputeHash(fs)).ToLowerInvariant(); // lower-case hex, no dashes
         }
     }
 }
