@@ -74,7 +74,7 @@ namespace Velrero.Data.Records
 		public static Task<DB.SingleResult<int>> Create(string firstName, string lastName, string accountName, string password)
 		{
 			return DB.QuerySingleAsync<int>(
-				"SELECT velrero.accounts_create(@AccountName, @Password, @FirstName, @Lastname); ",
+				"SELECT velrero.accounts_create(@AccountName, @Password, @FirstName, @LastName);",
 				new { AccountName = accountName, Password = password, FirstName = firstName, LastName = lastName });
 
 		}

@@ -144,7 +144,7 @@ VALUES (
     @PayloadJson::jsonb
 );";
 
-            var dp = await DB.ExecuteAsync(
+            var result = await DB.ExecuteAsync(
                     sql,
                     new
                     {
@@ -178,12 +178,12 @@ VALUES (
 
             return new DB.SingleResult<bool>
             {
-                Success = dp.Success,
-                Item = dp.Success,
-                ErrorMessage = dp.ErrorMessage,
-                ErrorType = dp.ErrorType,
-                ErrorStackTrace = dp.ErrorStackTrace,
-                ErrorData = dp.ErrorData
+                Success = result.Success,
+                Item = result.Success,
+                ErrorMessage = result.ErrorMessage,
+                ErrorType = result.ErrorType,
+                ErrorStackTrace = result.ErrorStackTrace,
+                ErrorData = result.ErrorData
             };
         }
         catch (OperationCanceledException)

@@ -1,6 +1,3 @@
-using System;
-using System.Dynamic;
-using System.Linq.Expressions;
 using Velrero.Data.Database;
 
 namespace Velrero.Data.Records;
