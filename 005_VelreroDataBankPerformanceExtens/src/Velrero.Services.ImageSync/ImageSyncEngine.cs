@@ -249,7 +249,7 @@ internal sealed class ImageSyncEngine : IDisposable
                 BuildUpsert(sourceInfo, relativePath, DatabaseTime.Now()),
                 ct);
 
-            if (!upsertResult.Success || upsertResult.Item == false)
+            if (!upsertResult.Success || !upsertResult.Item)
             {
                 ConsoleHelpers.WriteError("[DB] Cannot save sync result for " + relativePath + ": " + upsertResult.ErrorMessage);
                 return false;

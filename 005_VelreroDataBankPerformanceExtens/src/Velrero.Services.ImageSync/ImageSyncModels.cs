@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace Velrero.Services.ImageSync;
 
 internal enum ImageSyncMode
