@@ -10,10 +10,10 @@ public static partial class Config
 {
     public static string GetStringValue(string key, string defaultValue = "")
     {
-        string? m = GetFileDirectory();
-        if (m == null) return defaultValue;
+        string? directory = GetFileDirectory();
+        if (directory == null) return defaultValue;
 
-        foreach (string line in File.ReadLines(Path.Combine(m, "config.dat.bin")))
+        foreach (string line in File.ReadLines(Path.Combine(directory, "config.dat.bin")))
         {
             int index = line.IndexOf('=');
             if (index < 0) continue;
@@ -27,10 +27,10 @@ public static partial class Config
 
     public static int GetIntValue(string key, int defaultValue = 0)
     {
-        string? m = GetFileDirectory();
-        if (m == null) return defaultValue;
+        string? directory = GetFileDirectory();
+        if (directory == null) return defaultValue;
 
-        foreach (string line in File.ReadLines(Path.Combine(m, "config.dat.bin")))
+        foreach (string line in File.ReadLines(Path.Combine(directory, "config.dat.bin")))
         {
             int index = line.IndexOf('=');
             if (index < 0) continue;
@@ -47,10 +47,10 @@ public static partial class Config
 
     public static double GetDoubleValue(string key, double defaultValue = 0d)
     {
-        string? m = GetFileDirectory();
-        if (m == null) return defaultValue;
+        string? directory = GetFileDirectory();
+        if (directory == null) return defaultValue;
 
-        foreach (string line in File.ReadLines(Path.Combine(m, "config.dat.bin")))
+        foreach (string line in File.ReadLines(Path.Combine(directory, "config.dat.bin")))
         {
             int index = line.IndexOf('=');
             if (index < 0) continue;
@@ -67,10 +67,10 @@ public static partial class Config
 
     public static bool GetBoolValue(string key, bool defaultValue = false)
     {
-        string? m = GetFileDirectory();
-        if (m == null) return defaultValue;
+        string? directory = GetFileDirectory();
+        if (directory == null) return defaultValue;
 
-        foreach (string line in File.ReadLines(Path.Combine(m, "config.dat.bin")))
+        foreach (string line in File.ReadLines(Path.Combine(directory, "config.dat.bin")))
         {
             int index = line.IndexOf('=');
             if (index < 0) continue;
@@ -87,10 +87,10 @@ public static partial class Config
 
     public static void SetValue(string key, string value)
     {
-        string? d = GetFileDirectory(create: true);
-        if (d == null) return;
+        string? directory = GetFileDirectory(create: true);
+        if (directory == null) return;
 
-        string path = Path.Combine(d, "config.dat.bin");
+        string path = Path.Combine(directory, "config.dat.bin");
         string[] lines = File.Exists(path) ? File.ReadAllLines(path) : [];
 
         bool updated = false;

@@ -4,8 +4,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using DrawingBitmap = System.Drawing.Bitmap;
 using DrawingColor = System.Drawing.Color;
 using DrawingEncoder = System.Drawing.Imaging.Encoder;
@@ -91,10 +89,7 @@ internal static class ImageResizer
     {
         using DrawingImage source = DrawingImage.FromFile(path);
 
-        int w = source.Width;
-        int h = source.Height;
-
-        return new ResizeResult(w, h);
+        return new ResizeResult(source.Width, source.Height);
     }
 
     private static void ResizeImage(string sourcePath, string destinationPath, int maxW, int maxH)

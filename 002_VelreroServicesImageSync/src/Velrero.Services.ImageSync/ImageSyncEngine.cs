@@ -62,7 +62,7 @@ internal sealed class ImageSyncEngine : IDisposable
 
         var dbItems = await ImageSyncRepository.GetAllAsync(ct);
 
-        if (dbItems.Success == true)
+        if (dbItems.Success)
         {
             if (_options.DeleteMissingFiles)
             {
@@ -209,14 +209,14 @@ internal sealed class ImageSyncEngine : IDisposable
         var sourceInfo = new FileInfo(sourcePath);
         var record = await ImageSyncRepository.GetByArticleNumberAsync(relativePath, ct);
 
-        if (record.Success == false) return false;
+        if (!record.Success) return false;
 
         if (!fresh && record.Result.Count > 0 &&
             record.Result[0].SourceLength == sourceInfo.Length &&
             record.Result[0].SourceLastWriteUtc == sourceInfo.LastWriteTimeUtc)
             return true;
 
-        var result = ImageResizer.ProcessFile(
+        ImageResizer.ProcessFile(
             sourcePath,
             _options.DestinationRoot,
             relativePath,
@@ -246,7 +246,7 @@ internal sealed class ImageSyncEngine : IDisposable
         }
 
         var dbResult = await ImageSyncRepository.DeleteAsync(relativePath, ct);
-        if (dbResult.Success is false) return false;
+        if (!dbResult.Success) return false;
 
         // The copies stand in the source's own output folder and its thumbs folders.
         var outputFolder = Path.Combine(_options.DestinationRoot, Path.GetDirectoryName(relativePath) ?? "");

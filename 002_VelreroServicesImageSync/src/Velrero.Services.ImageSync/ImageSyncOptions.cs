@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 
 namespace Velrero.Services.ImageSync;
 
@@ -41,7 +40,7 @@ internal sealed class ImageSyncOptions
             Config.GetStringValue("IIS_WWW_SITE_DB_SERVER"));
         var dbDatabase = Config.GetStringValue("SYNC_DB_NAME",
             Config.GetStringValue("IIS_WWW_SITE_DB_NAME"));
-        var DbPort = Config.GetIntValue("SYNC_DB_PORT",
+        var dbPort = Config.GetIntValue("SYNC_DB_PORT",
             Config.GetIntValue("IIS_WWW_SITE_DB_PORT", 1433));
         var dbTimeout = Config.GetIntValue("SYNC_DB_TIMEOUT", 5);
         var dbCommandTimeout = Config.GetIntValue("SYNC_DB_COMMAND_TIMEOUT", 120);
@@ -64,7 +63,7 @@ internal sealed class ImageSyncOptions
             SourceRoot = sourceRoot,
             DestinationRoot = destinationRoot,
             DbHost = dbHost,
-            DbPort = DbPort,
+            DbPort = dbPort,
             DbDatabase = dbDatabase,
             DbTimeout = dbTimeout,
             DbCommandTimeout = dbCommandTimeout,

@@ -22,9 +22,9 @@ internal sealed partial class NetworkShareConnection : IDisposable
             Provider = null
         };
 
-        var rc = WNetAddConnection2(ref resource, password, userName, 0);
-        if (rc != 0 && rc != 1219)
-            throw new InvalidOperationException($"Could not connect to source share {sourceRoot}. WNet error {rc}.");
+        var result = WNetAddConnection2(ref resource, password, userName, 0);
+        if (result != 0 && result != 1219)
+            throw new InvalidOperationException($"Could not connect to source share {sourceRoot}. WNet error {result}.");
 
         return new NetworkShareConnection();
     }
