@@ -136,7 +136,7 @@ internal sealed partial class ImageSyncEngine : IDisposable
         var sourceLastWriteUtc = fileInfo.LastWriteTimeUtc;
         try
         {
-            var resize = ImageResizer.ProcessFile(fullPath, _options.DestinationRoot, relativePath, sourceLastWriteUtc, _options.Sizes);
+            ImageResizer.ProcessFile(fullPath, _options.DestinationRoot, relativePath, sourceLastWriteUtc, _options.Sizes);
         }
         catch (Exception ex)
         {

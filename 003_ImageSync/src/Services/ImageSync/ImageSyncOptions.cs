@@ -131,17 +131,17 @@ internal sealed class ImageSyncOptions
 
                 if (parts.Length == 1)
                 {
-                    if (!int.TryParse(parts[0], out int fallbackSize))
+                    if (!int.TryParse(parts[0], out int size))
                     {
                         var defaultStr = $"{fallbackWidth}x{fallbackHeight}";
                         Config.SetValue(key, defaultStr);
                         return new ImageSize(fallbackWidth, fallbackHeight);
                     }
 
-                    string sizeString = $"{fallbackSize}x{fallbackSize}";
+                    string sizeString = $"{size}x{size}";
                     Config.SetValue(key, sizeString);
 
-                    return new ImageSize(fallbackSize, fallbackSize);
+                    return new ImageSize(size, size);
                 }
 
                 if (parts.Length > 2)

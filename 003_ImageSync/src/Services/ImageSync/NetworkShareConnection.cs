@@ -16,7 +16,7 @@ internal sealed partial class NetworkShareConnection : IDisposable
         {
             ConsoleHelpers.WriteInfo("Connecting to network share...");
 
-            var match = System.Text.RegularExpressions.Regex.Match(sourceRoot, @"^(?<half>\\\\(?:\d{1,3}(?:\.\d{1,3}){3})\\[^\\]+)");
+            var match = System.Text.RegularExpressions.Regex.Match(sourceRoot, @"^(?<share>\\\\(?:\d{1,3}(?:\.\d{1,3}){3})\\[^\\]+)");
 
             if (!match.Success)
             {
@@ -24,7 +24,7 @@ internal sealed partial class NetworkShareConnection : IDisposable
                 return new NetworkShareConnection();
             }
 
-            string share = match.Groups["half"].Value;
+            string share = match.Groups["share"].Value;
 
             var resource = new NetResource
             {
@@ -45,11 +45,9 @@ internal sealed partial class NetworkShareConnection : IDisposable
             }
 
             ConsoleHelpers.WriteSuccess("Successfully connected to network share");
-            bool startsWithSlash = sourceRoot.StartsWith(@"\\");
-
             return new NetworkShareConnection
             {
-                _mappedPath = startsWithSlash ? sourceRoot : @"\\" + sourceRoot
+                _mappedPath = sourceRoot.StartsWith(@"\\") ? sourceRoot : @"\\" + sourceRoot
             };
         }
 

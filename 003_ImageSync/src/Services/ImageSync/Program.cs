@@ -30,7 +30,7 @@ internal static class Program
             using var networkShare = NetworkShareConnection.ConnectIfNeeded(options.SourceRoot, options.SourceUserName, options.SourcePassword);
 
             ConsoleHelpers.WriteSuccess("Initializing Velrero.DBWrapper...");
-            var dbSettings = SetDefaultDBConnection(options);
+            SetDefaultDBConnection(options);
 
             using var engine = new ImageSyncEngine(options);
 
