@@ -25,8 +25,7 @@ public sealed partial class Products2 : Page
         DataGrid.LoadingRing = true;
 
         DataGrid.ItemsType = typeof(DapperTestTypesRecord);
-        var res = await DapperTestTypesRecord.GetAll(100000);
-        DataGrid.ItemsSource = res.Items;
+        DataGrid.ItemsSource = (await DapperTestTypesRecord.GetAll(100000)).Items;
 
         DataGrid.LoadingRing = false;
     }

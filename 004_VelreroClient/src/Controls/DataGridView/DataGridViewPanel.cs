@@ -16,7 +16,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using System.Data.Common;
 using WinUI.TableView;
-using static System.Net.Mime.MediaTypeNames;
 using Application = Microsoft.UI.Xaml.Application;
 
 namespace Velrero.Client.Controls.DataGridView
@@ -232,7 +231,7 @@ namespace Velrero.Client.Controls.DataGridView
 
         private void DataGridViewPanel_Loaded(object sender, RoutedEventArgs e)
         {
-            if (this.RefreshOnLoaded == true)
+            if (this.RefreshOnLoaded)
             {
                 this.RefreshRequested?.Invoke(this, EventArgs.Empty);
             }

@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Media;
 using Windows.Foundation;
 using System.Numerics;
 using Windows.System;
-using SpriteSurface = Microsoft.UI.Xaml.Controls.Canvas;
 
 namespace Velrero.Client.Controls.SceneCanvas;
 

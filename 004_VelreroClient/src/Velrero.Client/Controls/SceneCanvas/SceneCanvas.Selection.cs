@@ -13,8 +13,6 @@ using System.Numerics;
 using Windows.Foundation;
 using Windows.System;
 using Windows.UI;
-using INotifyDataErrorInfo = System.ComponentModel.INotifyDataErrorInfo;
-using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 
 namespace Velrero.Client.Controls.SceneCanvas;
 
