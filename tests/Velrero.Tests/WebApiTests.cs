@@ -60,6 +60,24 @@ public class WebApiTests : IDisposable
 	}
 
 	[Fact]
+	public async Task A_refresh_still_waiting_on_a_locked_zip_does_not_overwrite_a_newer_latest()
+	{
+		AddZip("Velrero_Client_3_0_0.zip", 100);
+		await StartServer(_releases);
+		using (var copying = new FileStream(Path.Combine(_releases, "Velrero_Client_3_1_0.zip"), FileMode.CreateNew, FileAccess.Write, FileShare.None))
+		{
+			copying.Write(new byte[50]);
+			copying.Flush();
+			await Task.Delay(2500);
+			AddZip("Velrero_Client_3_2_0.zip", 100);
+			await WaitUntil(async () => (await _http.GetFromJsonAsync<Latest>("/latest.json"))!.Version == "3.2.0");
+		}
+
+		await Task.Delay(6000);
+		Assert.Equal("3.2.0", (await _http.GetFromJsonAsync<Latest>("/latest.json"))!.Version);
+	}
+
+	[Fact]
 	public async Task A_missing_folder_gives_404_and_logs_a_warning()
 	{
 		await StartServer(Path.Combine(_releases, "missing"));

@@ -70,14 +70,14 @@ namespace Velrero.Services.WebApi.EndPoints
 
         private static void DebounceRefresh(ILogger logger, string releasesPath)
         {
-            CancellationTokenSource cts;
+            CancellationToken token;
 
             lock (_lock)
             {
                 _debounceCts?.Cancel();
                 _debounceCts?.Dispose();
                 _debounceCts = new CancellationTokenSource();
-                cts = _debounceCts;
+                token = _debounceCts.Token;
             }
 
             _ = Task.Run(async () =>
@@ -85,8 +85,8 @@ namespace Velrero.Services.WebApi.EndPoints
                 try
                 {
                     // wait a bit for copy to finish; then refresh once
-                    await Task.Delay(1200, cts.Token);
-                    RefreshLatest(logger, releasesPath);
+                    await Task.Delay(1200, token);
+                    RefreshLatest(logger, releasesPath, token);
                 }
                 catch (OperationCanceledException)
                 {
@@ -95,12 +95,13 @@ namespace Velrero.Services.WebApi.EndPoints
             });
         }
 
-        private static void RefreshLatest(ILogger logger, string releasesPath)
+        private static void RefreshLatest(ILogger logger, string releasesPath, CancellationToken token = default)
         {
             var latest = FindLatestRelease(logger, releasesPath);
 
             lock (_lock)
             {
+                if (token.IsCancellationRequested) return; // a newer refresh has been started
                 _latest = latest;
             }
 
