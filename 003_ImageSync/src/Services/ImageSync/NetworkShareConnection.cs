@@ -47,7 +47,7 @@ internal sealed partial class NetworkShareConnection : IDisposable
             ConsoleHelpers.WriteSuccess("Successfully connected to network share");
             return new NetworkShareConnection
             {
-                _mappedPath = sourceRoot.StartsWith(@"\\") ? sourceRoot : @"\\" + sourceRoot
+                _mappedPath = share
             };
         }
 
