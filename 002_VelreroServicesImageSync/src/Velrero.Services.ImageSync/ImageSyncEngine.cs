@@ -255,7 +255,8 @@ internal sealed class ImageSyncEngine : IDisposable
                 foreach (var path in Directory.EnumerateFiles(folder, $"{originalName}_var_*"))
                     TryDelete(path);
 
-        return !File.Exists($"{originalName}_var_*");
+        return originalName == null || !Directory.Exists(outputFolder) ||
+            !Directory.EnumerateDirectories(outputFolder, "thumbs*").Prepend(outputFolder).Any(folder => Directory.EnumerateFiles(folder, $"{originalName}_var_*").Any());
 
         void TryDelete(string path)
         {

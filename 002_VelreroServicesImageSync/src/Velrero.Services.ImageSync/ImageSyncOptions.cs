@@ -85,10 +85,10 @@ internal sealed class ImageSyncOptions
             {
                 ".jpg", ".jpeg", ".png", ".gif", ".webp", ".mp4", ".avi"
             },
-            SourceUserName = Config.GetStringValue("SYNC_SOURCE_USERNAME", "image-sync-service"),
-            SourcePassword = Config.GetStringValue("SYNC_SOURCE_PASSWORD", "<source-password>"),
-            DbUserName = Config.GetStringValue("SYNC_DB_USERNAME", "image-sync-db-user"),
-            DbPassword = Config.GetStringValue("SYNC_DB_PASSWORD", "<db-password>")
+            SourceUserName = Config.GetStringValue("SYNC_SOURCE_USERNAME"),
+            SourcePassword = Config.GetStringValue("SYNC_SOURCE_PASSWORD"),
+            DbUserName = Config.GetStringValue("SYNC_DB_USERNAME"),
+            DbPassword = Config.GetStringValue("SYNC_DB_PASSWORD")
         };
     }
 }

@@ -5,6 +5,8 @@ namespace Velrero.Services.ImageSync;
 
 internal sealed partial class NetworkShareConnection : IDisposable
 {
+    private string? _remoteName;
+
     public static NetworkShareConnection? ConnectIfNeeded(string sourceRoot, string userName, string password)
     {
         if (!sourceRoot.StartsWith(@"\\"))
@@ -26,12 +28,17 @@ internal sealed partial class NetworkShareConnection : IDisposable
         if (result != 0 && result != 1219)
             throw new InvalidOperationException($"Could not connect to source share {sourceRoot}. WNet error {result}.");
 
-        return new NetworkShareConnection();
+        return new NetworkShareConnection { _remoteName = result == 0 ? sourceRoot : null };
     }
 
     public void Dispose()
     {
+        if (_remoteName != null)
+            _ = WNetCancelConnection2(_remoteName, 0, true);
     }
+
+    [DllImport("mpr.dll", CharSet = CharSet.Unicode)]
+    private static extern int WNetCancelConnection2(string name, int flags, bool force);
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct NetResource
