@@ -104,6 +104,7 @@ public class ImageSyncTests : IDisposable
 	public async Task Watch_scans_first_then_renders_a_dropped_file_and_stops_cleanly_on_ctrl_c()
 	{
 		CreateImage("initial.png", 20, 20, ImageFormat.Png);
+		CreateImage("A5/inner.png", 20, 20, ImageFormat.Png);
 		var output = new StringBuilder();
 		using var process = Start([], output);
 
@@ -112,11 +113,40 @@ public class ImageSyncTests : IDisposable
 		CreateImage("dropped.gif", 25, 25, ImageFormat.Gif);
 		await WaitFor(output, "[SYNC] dropped.gif");
 		Assert.True(File.Exists(Output("256x256", "dropped.gif")));
+		Directory.Move(Path.Combine(Source, "A5"), Path.Combine(Source, "A6"));
+		await WaitFor(output, "[SYNC] A6/inner.png");
+		await WaitFor(output, "[DELETE] Removed after watcher event. A5/inner.png");
+		Assert.False(File.Exists(Output("64x64", "A5/inner.png")));
 
 		Assert.Equal(0, kill(process.Id, 2));
 		Assert.True(process.WaitForExit(20000), output.ToString());
 		Assert.Equal(0, process.ExitCode);
 		Assert.Contains("Image sync has been stopped.", output.ToString());
+	}
+
+	[Fact]
+	public async Task A_refused_row_delete_is_reported_and_the_row_stays()
+	{
+		CreateImage("A3/removed.png", 30, 30, ImageFormat.Png);
+		await Run("scan");
+		File.Delete(Path.Combine(Source, "A3/removed.png"));
+		await TestDb.AdminScalar<int>("""
+			CREATE FUNCTION velrero.refuse_delete() RETURNS trigger LANGUAGE plpgsql AS $$BEGIN RAISE EXCEPTION 'delete refused'; END$$;
+			CREATE TRIGGER refuse_delete BEFORE DELETE ON velrero.products_images FOR EACH ROW EXECUTE FUNCTION velrero.refuse_delete();
+			SELECT 1;
+			""");
+		try
+		{
+			var result = await Run("scan");
+
+			Assert.Contains("[DB] Cannot delete the record of A3/removed.png: ", result.Output);
+			Assert.Contains("delete refused", result.Output);
+			Assert.Equal(1, await TestDb.AdminScalar<long>("SELECT count(*) FROM velrero.products_images;"));
+		}
+		finally
+		{
+			await TestDb.AdminScalar<int>("DROP FUNCTION velrero.refuse_delete() CASCADE; SELECT 1;");
+		}
 	}
 
 	[Fact]

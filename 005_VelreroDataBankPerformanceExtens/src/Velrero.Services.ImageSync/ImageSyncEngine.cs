@@ -148,13 +148,13 @@ internal sealed class ImageSyncEngine : IDisposable
             EnableRaisingEvents = true
         };
 
-        _watcher.Created += (_, eventArgs) => QueuePendingAction(eventArgs.FullPath, isDelete: false);
+        _watcher.Created += (_, eventArgs) => QueuePendingAction(eventArgs.FullPath, isDelete: false, folderEvent: true);
         _watcher.Changed += (_, eventArgs) => QueuePendingAction(eventArgs.FullPath, isDelete: false);
-        _watcher.Deleted += (_, eventArgs) => QueuePendingAction(eventArgs.FullPath, isDelete: true);
+        _watcher.Deleted += (_, eventArgs) => QueuePendingAction(eventArgs.FullPath, isDelete: true, folderEvent: true);
         _watcher.Renamed += (_, eventArgs) =>
         {
-            QueuePendingAction(eventArgs.OldFullPath, isDelete: true);
-            QueuePendingAction(eventArgs.FullPath, isDelete: false);
+            QueuePendingAction(eventArgs.OldFullPath, isDelete: true, folderEvent: true);
+            QueuePendingAction(eventArgs.FullPath, isDelete: false, folderEvent: true);
         };
         _watcher.Error += (_, eventArgs) =>
         {
@@ -162,10 +162,21 @@ internal sealed class ImageSyncEngine : IDisposable
         };
     }
 
-    private void QueuePendingAction(string fullPath, bool isDelete)
+    private void QueuePendingAction(string fullPath, bool isDelete, bool folderEvent = false)
     {
         if (!IsSupportedImagePath(fullPath))
         {
+            // A folder that comes or goes stands for its images: those now in it, or those whose outputs it still has.
+            if (folderEvent)
+            {
+                foreach (var folder in isDelete ? _options.Sizes.Select(size => BuildDestinationPath(size, ToRelativePath(fullPath))) : [fullPath])
+                {
+                    if (Directory.Exists(folder))
+                        foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
+                            QueuePendingAction(Path.Combine(fullPath, Path.GetRelativePath(folder, file)), isDelete);
+                }
+            }
+
             return;
         }
 
@@ -175,7 +186,9 @@ internal sealed class ImageSyncEngine : IDisposable
             _ => new PendingAction(1, isDelete),
             (_, existing) => new PendingAction(existing.Version + 1, isDelete));
 
-        _ = ProcessPendingActionAsync(normalizedPath, updated);
+        _ = ProcessPendingActionAsync(normalizedPath, updated).ContinueWith(
+            task => ConsoleHelpers.WriteError("[ERROR] " + normalizedPath + " | " + task.Exception!.GetBaseException().Message),
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 
     private async Task ProcessPendingActionAsync(string fullPath, PendingAction expectedAction)
@@ -187,7 +200,10 @@ internal sealed class ImageSyncEngine : IDisposable
             return;
         }
 
-        _pendingActions.TryRemove(fullPath, out _);
+        if (!_pendingActions.TryRemove(KeyValuePair.Create(fullPath, currentAction)))
+        {
+            return;
+        }
 
         await _processingGate.WaitAsync();
         try
@@ -290,6 +306,10 @@ internal sealed class ImageSyncEngine : IDisposable
 
         var deleteResult = await ImageSyncRepository.DeleteAsync(relativePath, ct);
         var changedInDb = deleteResult.Success && deleteResult.Item;
+        if (!deleteResult.Success)
+        {
+            ConsoleHelpers.WriteError("[DB] Cannot delete the record of " + relativePath + ": " + deleteResult.ErrorMessage);
+        }
 
         if (removedOutputs || changedInDb)
         {
