@@ -184,12 +184,14 @@ namespace Velrero.Client.Controls
 
         private void SyncItems()
         {
+            _isUpdatingSelection = true;
             _selectorBar.Items.Clear();
             foreach (var item in Items)
             {
                 ApplyTabAppearance(item);
                 _selectorBar.Items.Add(item);
             }
+            _isUpdatingSelection = false;
         }
 
         private void ApplyTabAppearance()
@@ -261,7 +263,7 @@ namespace Velrero.Client.Controls
         {
             var selectedItem = sender.SelectedItem as TabPanelItem;
 
-            if (ReferenceEquals(SelectedItem, selectedItem))
+            if (_isUpdatingSelection || ReferenceEquals(SelectedItem, selectedItem))
             {
                 return;
             }

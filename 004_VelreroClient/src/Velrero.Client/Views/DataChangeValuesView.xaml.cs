@@ -56,7 +56,7 @@ namespace Velrero.Client.Views
             else
             {
                 ClearValues();
-                ValueAfterProperty.Value = key;
+                IdProperty.Value = key;
             }
 
             MarkSaved();

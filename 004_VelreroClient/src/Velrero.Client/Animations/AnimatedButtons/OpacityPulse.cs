@@ -3,6 +3,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media.Animation;
 using System;
+using System.Runtime.CompilerServices;
 
 namespace Velrero.Client.Animations
 {
@@ -14,6 +15,8 @@ namespace Velrero.Client.Animations
                 typeof(Storyboard),
                 typeof(OpacityPulse),
                 new PropertyMetadata(null));
+
+        private static readonly ConditionalWeakTable<ButtonBase, RoutedEventHandler> ClickHandlers = new();
 
         public static void Start(ButtonBase button)
         {
@@ -43,6 +46,7 @@ namespace Velrero.Client.Animations
                 button.Click -= handler;
             };
             button.Click += handler;
+            ClickHandlers.AddOrUpdate(button, handler);
 
             // store & start
             button.SetValue(PulseStoryboardProperty, storyboard);
@@ -56,6 +60,8 @@ namespace Velrero.Client.Animations
                 sb.Stop();
                 button.Opacity = 1.0;
                 button.ClearValue(PulseStoryboardProperty);
+                if (ClickHandlers.TryGetValue(button, out var handler))
+                    button.Click -= handler;
             }
         }
     }

@@ -87,9 +87,13 @@ namespace Velrero.Client.Controls
             {
                 if (version != _loadVersion)
                 {
+                    background?.Dispose();
+                    icons.ForEach(icon => icon.Dispose());
                     return;
                 }
 
+                _backgroundImage?.Dispose();
+                _icons.ForEach(icon => icon.Dispose());
                 _backgroundImage = background;
                 _icons.Clear();
                 _icons.AddRange(icons);

@@ -143,13 +143,13 @@ namespace Velrero.Client.Controls.SceneCanvas
                 }
 
                 double distanceToGuide = Math.Abs(otherGuide.PositionMeters - candidatePositionMeters);
-                if (distanceToGuide > precision || distanceToGuide >= bestDistanceSquared)
+                if (distanceToGuide > precision || distanceToGuide * distanceToGuide >= bestDistanceSquared)
                 {
                     continue;
                 }
 
                 hasBestSnap = true;
-                bestDistanceSquared = distanceToGuide;
+                bestDistanceSquared = distanceToGuide * distanceToGuide;
                 bestPosition = otherGuide.PositionMeters;
                 bestSource = guideLine.IsVertical
                     ? new Vector2((float)otherGuide.PositionMeters, pointerWorldMeters.Y)

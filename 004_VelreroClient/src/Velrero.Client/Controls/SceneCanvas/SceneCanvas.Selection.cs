@@ -388,7 +388,7 @@ public sealed partial class SceneCanvas : UserControl
                     previous.Y + deltaYMeters,
                     previous.Width,
                     previous.Height);
-            candidate = ApplyPrecision(candidate);
+            candidate = new Rect(SnapToStep(candidate.X, PrecisionMeters), SnapToStep(candidate.Y, PrecisionMeters), candidate.Width, candidate.Height);
             if (AreRectsClose(previous, candidate))
             {
                 continue;

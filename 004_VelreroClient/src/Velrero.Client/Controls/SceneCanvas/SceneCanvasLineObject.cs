@@ -74,7 +74,12 @@ public sealed class SceneCanvasLineObject : SceneCanvasObject
 	public double StartPointZMeters
 	{
 		get => RoundTo2(PositionZMeters);
-		set => PositionZMeters = RoundTo2(value);
+		set
+		{
+			var endPointZMeters = EndPointZMeters;
+			PositionZMeters = RoundTo2(value);
+			EndPointZMeters = endPointZMeters;
+		}
 	}
 
 	/// <summary>

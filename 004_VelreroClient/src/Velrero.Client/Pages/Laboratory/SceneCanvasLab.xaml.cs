@@ -1622,6 +1622,7 @@ public sealed partial class SceneCanvasLab : Page
     private bool CopySelectionToClipboard()
     {
         _clipboard.Clear();
+        _pasteSequence = 0;
         foreach (var sceneObject in _SceneCanvas.SelectedObjects)
         {
             _clipboard.Add(sceneObject.Clone());
