@@ -250,18 +250,18 @@ internal sealed class ImageSyncEngine : IDisposable
 
         // The copies stand in the source's own output folder and its thumbs folders.
         var outputFolder = Path.Combine(_options.DestinationRoot, Path.GetDirectoryName(relativePath) ?? "");
+        var deleted = true;
         if (originalName != null && Directory.Exists(outputFolder))
             foreach (var folder in Directory.EnumerateDirectories(outputFolder, "thumbs*").Prepend(outputFolder))
                 foreach (var path in Directory.EnumerateFiles(folder, $"{originalName}_var_*"))
-                    TryDelete(path);
+                    deleted &= TryDelete(path);
 
-        return originalName == null || !Directory.Exists(outputFolder) ||
-            !Directory.EnumerateDirectories(outputFolder, "thumbs*").Prepend(outputFolder).Any(folder => Directory.EnumerateFiles(folder, $"{originalName}_var_*").Any());
+        return deleted;
 
-        void TryDelete(string path)
+        bool TryDelete(string path)
         {
-            try { if (File.Exists(path)) File.Delete(path); }
-            catch { }
+            try { if (File.Exists(path)) File.Delete(path); return true; }
+            catch { return false; }
         }
     }
 

@@ -169,11 +169,13 @@ internal sealed class ImageSyncEngine : IDisposable
             // A folder that comes or goes stands for its images: those now in it, or those whose outputs it still has.
             if (folderEvent)
             {
-                foreach (var folder in isDelete ? _options.Sizes.Select(size => BuildDestinationPath(size, ToRelativePath(fullPath))) : [fullPath])
+                IEnumerable<string> folders = isDelete ? _options.Sizes.Select(size => BuildDestinationPath(size, ToRelativePath(fullPath))) : [fullPath];
+                var images = folders.Where(Directory.Exists)
+                    .SelectMany(folder => Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).Select(file => Path.Combine(fullPath, Path.GetRelativePath(folder, file))))
+                    .Distinct(StringComparer.OrdinalIgnoreCase);
+                foreach (var image in images)
                 {
-                    if (Directory.Exists(folder))
-                        foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
-                            QueuePendingAction(Path.Combine(fullPath, Path.GetRelativePath(folder, file)), isDelete);
+                    QueuePendingAction(image, isDelete);
                 }
             }
 

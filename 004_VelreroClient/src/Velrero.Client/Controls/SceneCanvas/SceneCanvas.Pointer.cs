@@ -185,7 +185,7 @@ public sealed partial class SceneCanvas
                             startBounds.Width,
                             startBounds.Height);
 
-                        candidateBounds = new Rect(SnapToStep(candidateBounds.X, PrecisionMeters), SnapToStep(candidateBounds.Y, PrecisionMeters), candidateBounds.Width, candidateBounds.Height);
+                        candidateBounds = ApplyPositionPrecision(candidateBounds);
                         if (AreRectsClose(movingObject.BoundsMeters, candidateBounds))
                         {
                             continue;

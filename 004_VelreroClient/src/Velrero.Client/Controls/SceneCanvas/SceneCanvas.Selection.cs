@@ -388,7 +388,7 @@ public sealed partial class SceneCanvas : UserControl
                     previous.Y + deltaYMeters,
                     previous.Width,
                     previous.Height);
-            candidate = new Rect(SnapToStep(candidate.X, PrecisionMeters), SnapToStep(candidate.Y, PrecisionMeters), candidate.Width, candidate.Height);
+            candidate = ApplyPositionPrecision(candidate);
             if (AreRectsClose(previous, candidate))
             {
                 continue;
@@ -834,6 +834,11 @@ public sealed partial class SceneCanvas : UserControl
         double width = Math.Max(minSizeMeters, SnapToStep(Math.Max(0, rect.Width), PrecisionMeters));
         double height = Math.Max(minSizeMeters, SnapToStep(Math.Max(0, rect.Height), PrecisionMeters));
         return new Rect(x, y, width, height);
+    }
+
+    private Rect ApplyPositionPrecision(Rect rect)
+    {
+        return new Rect(SnapToStep(rect.X, PrecisionMeters), SnapToStep(rect.Y, PrecisionMeters), rect.Width, rect.Height);
     }
 
     private static bool AreRectsClose(Rect a, Rect b)
